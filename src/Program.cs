@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
 using System.Security;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
@@ -381,7 +380,7 @@ namespace LastWindowsUpdateSensor
                 var deserializedPSObj = PSSerializer.Deserialize(decodedString) as PSObject;
 
                 // Check if there is an empty result from remote. PSObjImmediateBaseObject is not of the type ArrayList then and therefore cannot be converted to Collection<PSObject> type.
-                if ((bool) deserializedPSObj.GetType().GetRuntimeFields().Single(pi => pi.Name == "immediateBaseObjectIsEmpty").GetValue(deserializedPSObj))
+                if ((bool) deserializedPSObj.GetType().GetRuntimeProperties().Single(pi => pi.Name == "ImmediateBaseObjectIsEmpty").GetValue(deserializedPSObj))
                 {
                     _logger.Debug("Seems like we didn't get any results from remote back. PSObj.ImmediateBaseObject after deserializing isn't of the type ArrayList for converting to a Collection<PSObject>.");
                     return null; // There is no IUpdate object to count.
