@@ -121,9 +121,10 @@ namespace Lordalix.Config
                     return false;
                 }
 
-                if (!item.TrySetValue(arg.Substring(separator + 1)))
+                var value = arg.Substring(separator + 1);
+                if (!item.TrySetValue(value))
                 {
-                    error = $"Parameter {parameter} must be an integer: {arg.Substring(separator + 1)}";
+                    error = $"Parameter {parameter} must be an integer: {value}";
                     return false;
                 }
             }
