@@ -489,7 +489,7 @@ namespace LastWindowsUpdateSensor
         /// </summary>
         private static Collection<PSObject> RunRequest(Runspace runspace, string script)
         {
-            PowerShell powerShell = PowerShell.Create();
+            using PowerShell powerShell = PowerShell.Create();
             powerShell.Runspace = runspace;
 
             _logger.Debug("Running script: " + script);
