@@ -83,7 +83,7 @@ namespace LastWindowsUpdateSensor
         private static void Main(string[] args)
         {
             Result = new Prtg(""); /* construct output for PRTG */
-            var runspace = (Runspace)null;
+            Runspace runspace = null;
 
             try
             {
