@@ -241,21 +241,21 @@ namespace LastWindowsUpdateSensor
         /// </summary>
         private static void WriteWindowsUpdateCounterResult(Int32[][] updateCounter)
         {
-            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Installed, (long)updateCounter[(int)UpdateStatus.Installed][0]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Missing, (long)updateCounter[(int)UpdateStatus.Missing][0]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Installed, (long)updateCounter[(int)UpdateStatus.Installed][1]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Missing, (long)updateCounter[(int)UpdateStatus.Missing][1]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Installed, (long)updateCounter[(int)UpdateStatus.Installed][2]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Missing, (long)updateCounter[(int)UpdateStatus.Missing][2]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Installed, (long)updateCounter[(int)UpdateStatus.Installed][3]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Missing, (long)updateCounter[(int)UpdateStatus.Missing][3]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Installed, (long)updateCounter[(int)UpdateStatus.Installed][4]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Missing, (long)updateCounter[(int)UpdateStatus.Missing][4]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Hidden, (long)updateCounter[(int)UpdateStatus.Hidden][0]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Hidden, (long)updateCounter[(int)UpdateStatus.Hidden][1]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Hidden, (long)updateCounter[(int)UpdateStatus.Hidden][2]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Hidden, (long)updateCounter[(int)UpdateStatus.Hidden][3]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Hidden, (long)updateCounter[(int)UpdateStatus.Hidden][4]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Installed, updateCounter[(int)UpdateStatus.Installed][0]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Missing, updateCounter[(int)UpdateStatus.Missing][0]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Installed, updateCounter[(int)UpdateStatus.Installed][1]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Missing, updateCounter[(int)UpdateStatus.Missing][1]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Installed, updateCounter[(int)UpdateStatus.Installed][2]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Missing, updateCounter[(int)UpdateStatus.Missing][2]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Installed, updateCounter[(int)UpdateStatus.Installed][3]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Missing, updateCounter[(int)UpdateStatus.Missing][3]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Installed, updateCounter[(int)UpdateStatus.Installed][4]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Missing, updateCounter[(int)UpdateStatus.Missing][4]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Hidden, updateCounter[(int)UpdateStatus.Hidden][0]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Hidden, updateCounter[(int)UpdateStatus.Hidden][1]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Hidden, updateCounter[(int)UpdateStatus.Hidden][2]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Hidden, updateCounter[(int)UpdateStatus.Hidden][3]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Hidden, updateCounter[(int)UpdateStatus.Hidden][4]));
         }
 
         /* Get the amount of updates grouped by severity and status
