@@ -241,21 +241,21 @@ namespace LastWindowsUpdateSensor
         /// </summary>
         private static void WriteWindowsUpdateCounterResult(Int32[][] updateCounter)
         {
-            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Installed, updateCounter[(int)UpdateStatus.Installed][0]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Missing, updateCounter[(int)UpdateStatus.Missing][0]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Installed, updateCounter[(int)UpdateStatus.Installed][1]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Missing, updateCounter[(int)UpdateStatus.Missing][1]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Installed, updateCounter[(int)UpdateStatus.Installed][2]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Missing, updateCounter[(int)UpdateStatus.Missing][2]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Installed, updateCounter[(int)UpdateStatus.Installed][3]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Missing, updateCounter[(int)UpdateStatus.Missing][3]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Installed, updateCounter[(int)UpdateStatus.Installed][4]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Missing, updateCounter[(int)UpdateStatus.Missing][4]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Hidden, updateCounter[(int)UpdateStatus.Hidden][0]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Hidden, updateCounter[(int)UpdateStatus.Hidden][1]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Hidden, updateCounter[(int)UpdateStatus.Hidden][2]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Hidden, updateCounter[(int)UpdateStatus.Hidden][3]));
-            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Hidden, updateCounter[(int)UpdateStatus.Hidden][4]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Installed, updateCounter[(int)UpdateStatus.Installed][(int)Severity.None]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Missing, updateCounter[(int)UpdateStatus.Missing][(int)Severity.None]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Installed, updateCounter[(int)UpdateStatus.Installed][(int)Severity.Low]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Missing, updateCounter[(int)UpdateStatus.Missing][(int)Severity.Low]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Installed, updateCounter[(int)UpdateStatus.Installed][(int)Severity.Moderate]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Missing, updateCounter[(int)UpdateStatus.Missing][(int)Severity.Moderate]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Installed, updateCounter[(int)UpdateStatus.Installed][(int)Severity.Important]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Missing, updateCounter[(int)UpdateStatus.Missing][(int)Severity.Important]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Installed, updateCounter[(int)UpdateStatus.Installed][(int)Severity.Critical]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Missing, updateCounter[(int)UpdateStatus.Missing][(int)Severity.Critical]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_Unclassified_Hidden, updateCounter[(int)UpdateStatus.Hidden][(int)Severity.None]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevLow_Hidden, updateCounter[(int)UpdateStatus.Hidden][(int)Severity.Low]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevMod_Hidden, updateCounter[(int)UpdateStatus.Hidden][(int)Severity.Moderate]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevImp_Hidden, updateCounter[(int)UpdateStatus.Hidden][(int)Severity.Important]));
+            Result.Results.Add(new Result((int)ChannelNames.Updates_SevCrit_Hidden, updateCounter[(int)UpdateStatus.Hidden][(int)Severity.Critical]));
         }
 
         /* Get the amount of updates grouped by severity and status
@@ -409,10 +409,9 @@ namespace LastWindowsUpdateSensor
 
         public static void WriteDebugResultCounters(int[][] updateCounter)
         {
-            // The bounds 2 and 4 match the last UpdateStatus and Severity values.
-            for (int i = 0; i <= 2; i++)
+            for (int i = 0; i <= (int)UpdateStatus.Hidden; i++)
             {
-                for (int j = 0; j <= 4; j++)
+                for (int j = 0; j <= (int)Severity.Critical; j++)
                 {
                     var debugString =
                         $"{Enum.GetName(typeof(UpdateStatus), i)}; {Enum.GetName(typeof(Severity), j)}; Value: {updateCounter[i][j]}";
