@@ -206,17 +206,14 @@ namespace LastWindowsUpdateSensor
         /// </summary>
         private static string ReadScriptFromResources(string resourceName)
         {
-            string scriptResult;
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
                 if (stream == null) throw new Exception("Couldn't load resources from manifest.");
                 using (StreamReader reader = new StreamReader(stream))
                 {
-                    scriptResult = reader.ReadToEnd();
+                    return reader.ReadToEnd();
                 }
             }
-
-            return scriptResult;
         }
 
         private static void InitializeConfig()
