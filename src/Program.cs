@@ -534,10 +534,10 @@ namespace LastWindowsUpdateSensor
                         $"Powershell version not supported. Current Powershell major version: {result?[0]}. Please install Powershell 3.0 or later.");
                 }
 
-                var psvResult = RunRequest(runspace, "Get-CimInstance Win32_OperatingSystem | Select-Object  Caption, InstallDate");
-                if (psvResult.Count > 0)
+                var osResult = RunRequest(runspace, "Get-CimInstance Win32_OperatingSystem | Select-Object  Caption, InstallDate");
+                if (osResult.Count > 0)
                 {
-                    returnString = psvResult[0].Properties["Caption"].Value.ToString().Trim();
+                    returnString = osResult[0].Properties["Caption"].Value.ToString().Trim();
                 }
                 else
                 {
@@ -547,7 +547,7 @@ namespace LastWindowsUpdateSensor
                 // This sets the install-date age that GetTimeSinceLastUpdate uses as its fallback
                 // and cap, so it must run first. Both sides are converted to UTC before
                 // subtracting.
-                var installDateTime = Convert.ToDateTime(psvResult[0].Properties["InstallDate"].Value);
+                var installDateTime = Convert.ToDateTime(osResult[0].Properties["InstallDate"].Value);
                 _remoteSystemOSInstallDateInSeconds =
                     (long) (DateTime.Now.ToUniversalTime() - installDateTime.ToUniversalTime()).TotalSeconds;
             }
